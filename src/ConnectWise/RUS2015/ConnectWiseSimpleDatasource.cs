@@ -96,7 +96,7 @@ namespace BravaLor.Datasources.ConnectWise.RUS2015
 
         protected override void DatasourcePrepareForPreview(int PreviewSize)
         {
-            throw new NotImplementedException();
+            DatasourcePrepareForRead();
         }
 
         protected override void DatasourcePrepareForRead()
