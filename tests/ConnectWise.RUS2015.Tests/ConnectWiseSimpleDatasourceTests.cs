@@ -9,9 +9,10 @@ using Xunit;
 
 namespace BravaLor.Datasources.ConnectWise.RUS2015.Tests
 {
-    // The ConnectWise API stand-in listens on port 443 once for all tests of this class
+    // The ConnectWise API stand-in listens on https port 443 once for all tests of this class
     public class ConnectWiseSimpleDatasourceTests : IClassFixture<ConnectWiseApiServer>
     {
+        // An http Site: the stand-in, like ConnectWise, answers https on port 443 only
         private const string validSettings = "{\"Site\":\"http://localhost\",\"CompanyId\":\"CO\",\"ApiPublicKey\":\"PUB\",\"ApiPrivateKey\":\"PRIV\"}";
 
         private const string popUpUri = "http://localhost/v4_6_release/services/system_io/router/openrecord.rails?locale=en_US&recordType=";

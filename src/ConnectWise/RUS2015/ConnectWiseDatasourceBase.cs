@@ -206,6 +206,7 @@ namespace BravaLor.Datasources.ConnectWise.RUS2015
             var uriBuilder = new UriBuilder(Site);
 
             /* CW.2019.1 requires ssl connection */
+            uriBuilder.Scheme = "https";
             uriBuilder.Port = 443;
 
             /* CW.2017.3 */
