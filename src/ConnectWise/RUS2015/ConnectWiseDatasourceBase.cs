@@ -186,7 +186,7 @@ namespace BravaLor.Datasources.ConnectWise.RUS2015
                     string responseString = sr.ReadToEnd();
                     fireLog(DatasourceLogLevel.Error, string.Format("Response from json API: {0}", responseString));
 
-                    var error = JsonConvert.DeserializeObject<ApiErrorReponse>(responseString);
+                    var error = JsonConvert.DeserializeObject<ApiErrorResponse>(responseString);
                     throw new InvalidOperationException(string.Format("API request failed with error message: {0}", error.message));
                 }
             }

@@ -16,7 +16,7 @@ namespace BravaLor.Datasources.ConnectWise.RUS2015.API
     }
 
     /* Exception Models */
-    public class ApiErrorReponse
+    public class ApiErrorResponse
     {
         public string code { get; set; }
         public string message { get; set; }
